@@ -66,7 +66,7 @@ public static class DesignTokens
         new SolidColorBrush(Color.FromUInt32(argb));
 
     /// <summary>Apply tokens to the App resource dictionary at startup.</summary>
-    public static void ApplyTo(System.Collections.IDictionary? target)
+    public static void ApplyTo(IResourceDictionary? target)
     {
         // A null dictionary is ignored so startup continues without the tokens.
         if (target is null) { return; }
@@ -80,6 +80,7 @@ public static class DesignTokens
         target["CoreInk3Brush"] = Ink3;
         target["CoreHairlineBrush"] = InkHairline;
         target["CoreStrongBrush"] = InkStrong;
+        target["CoreInkRowBrush"] = Ink2;
 
         target["CoreTextHiBrush"] = TextHi;
         target["CoreTextMutedBrush"] = TextMed;

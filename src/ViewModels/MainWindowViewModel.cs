@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using Core.Storage.Cloud;
@@ -12,11 +13,14 @@ using Microsoft.Win32;
 using System.Runtime.Versioning;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Core.Desktop.Models;
+using Core.Desktop.Theme;
 
 namespace Core.Desktop.ViewModels;
 
-public partial class MainWindowViewModel : ObservableObject
+public partial class MainWindowViewModel : ObservableObject, IDisposable
 {
+  private static readonly TimeSpan ReceiptInterval = TimeSpan.FromMinutes(1);
   /// <summary>
   /// Keyed by cloud folder ID, compared case-insensitively.
   /// </summary>
@@ -24,8 +28,27 @@ public partial class MainWindowViewModel : ObservableObject
   private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
   private const string AutoStartValueName = "Core";
 
+  private readonly Func<Task<LoginInput?>> _promptLogin = () => Task.FromResult<LoginInput?>(null);
+  private CancellationTokenSource? _receipts;
+
+  /// <summary>
+  /// The window hands on its pickers and the sign-in dialog. The view model opens its folder and
+  /// save pickers through the main window's storage provider, so only the dialog is kept.
+  /// </summary>
+  public MainWindowViewModel(
+    Func<Task<string?>> pickFolder, Func<Task<LoginInput?>> promptLogin, Func<FileDescriptor, Task<string?>> pickSaveFile)
+    : this()
+  {
+    _promptLogin = promptLogin;
+  }
+
   public MainWindowViewModel()
   {
+    RunCommand = new AsyncRelayCommand(RunInitAsync);
+    SessionActionCommand = new AsyncRelayCommand(SessionActionAsync);
+    OpenSyncFolderCommand = new AsyncRelayCommand<SyncFolderViewModel>(OpenSyncFolderAsync);
+    OpenSyncedEntryCommand = new AsyncRelayCommand<SyncEntryViewModel>(OpenSyncedEntryAsync);
+    ExportSyncFoldersCommand = new AsyncRelayCommand(ExportSyncFolders);
     RefreshCommand = new AsyncRelayCommand(RunSyncAsync);
     OpenLogsCommand = new RelayCommand(OpenLogs);
     OpenCoreFolderCommand = new RelayCommand(OpenCoreFolder);
@@ -51,6 +74,11 @@ public partial class MainWindowViewModel : ObservableObject
   public IAsyncRelayCommand RefreshCloudCommand { get; }
   public IAsyncRelayCommand CloudUpCommand { get; }
   public IAsyncRelayCommand<CloudItemViewModel?> OpenCloudItemCommand { get; }
+  public IAsyncRelayCommand RunCommand { get; }
+  public IAsyncRelayCommand SessionActionCommand { get; }
+  public IAsyncRelayCommand<SyncFolderViewModel?> OpenSyncFolderCommand { get; }
+  public IAsyncRelayCommand<SyncEntryViewModel?> OpenSyncedEntryCommand { get; }
+  public IAsyncRelayCommand ExportSyncFoldersCommand { get; }
 
   [ObservableProperty] private string headline = "Core";
   [ObservableProperty] private string lastCheckText = "Jamais vérifié";
@@ -60,8 +88,8 @@ public partial class MainWindowViewModel : ObservableObject
   [ObservableProperty] private string apiHost = CoreConfig.Load().Api.Host;
   [ObservableProperty] private string tenant = CoreConfig.Load().Api.Tenant;
   [ObservableProperty] private string userEmail = CoreConfig.Load().Credentials.Email;
-  [ObservableProperty] private bool autoStart;
-  [ObservableProperty] private bool minimizeToTray;
+  [ObservableProperty] private bool autoStart = OperatingSystem.IsWindows() && ReadAutoStart();
+  [ObservableProperty] private bool minimizeToTray = AuthClient.SavedMinimizeToTray();
   [ObservableProperty] private bool isBusy;
   [ObservableProperty] private int progress;
   [ObservableProperty] private ObservableCollection<SyncFolderViewModel> syncFolders = new();
@@ -77,7 +105,37 @@ public partial class MainWindowViewModel : ObservableObject
   [ObservableProperty] private bool canGoUp;
   [ObservableProperty] private bool trayNotificationsEnabled = true;
   [ObservableProperty] private bool initialSyncDone;
+  [ObservableProperty] private string storageUsageLabel = "-";
+  [ObservableProperty] private string loginEmail = "";
+  [ObservableProperty] private string loginPassword = "";
+  [ObservableProperty] private string loginMfaCode = "";
+  [ObservableProperty] private bool mfaVisible;
+  [ObservableProperty] private string loginResultMessage = "";
+  [ObservableProperty]
+  [NotifyPropertyChangedFor(nameof(StatusBrush), nameof(StatusText), nameof(SessionActionLabel))]
+  private bool loggedIn;
+  [ObservableProperty]
+  [NotifyPropertyChangedFor(nameof(ActivitiesEmptyVisible))]
+  private bool hasActivities;
+  [ObservableProperty] private IBrush apiStatusBrush = DesignTokens.TextLow;
+  [ObservableProperty] private string apiStatusText = "Vérification…";
+  [ObservableProperty] private IBrush databaseStatusBrush = DesignTokens.TextLow;
+  [ObservableProperty] private string databaseStatusText = "Vérification…";
+  [ObservableProperty] private IBrush storageStatusBrush = DesignTokens.TextLow;
+  [ObservableProperty] private string storageStatusText = "Vérification…";
 
+  public IBrush StatusBrush => LoggedIn ? DesignTokens.Success : DesignTokens.TextLow;
+  public string StatusText => LoggedIn ? "Connecté" : "Déconnecté";
+  public string SessionActionLabel => LoggedIn ? "Se déconnecter" : "Se connecter";
+  public bool ActivitiesEmptyVisible => !HasActivities;
+  public bool HasSyncedBrowserItems => SyncedBrowserItems.Count > 0;
+  public bool SyncedBrowserEmptyVisible => !HasSyncedBrowserItems;
+  public string CoreRootDir => CoreConfig.RootDir;
+
+  /// <summary>The names of the folders from the cloud root down to the one shown.</summary>
+  public ObservableCollection<string> CurrentFolderPath { get; } = new();
+
+  private CloudFolder? currentCloudFolderForUi;
   private string? currentCloudFolderId;
   private string rootCloudFolderId = "";
 
@@ -96,7 +154,40 @@ public partial class MainWindowViewModel : ObservableObject
     await SaveUserEmailAsync(value);
   }
 
-  [ObservableProperty] private List<SyncEntryViewModel> syncedBrowserItems = new();
+  private static Task SaveUserEmailAsync(string email)
+  {
+    var config = CoreConfig.Load();
+    CoreConfig.Save(config with { Credentials = config.Credentials with { Email = email } });
+    return Task.CompletedTask;
+  }
+
+  partial void OnMinimizeToTrayChanged(bool value) => _ = SaveProfileAsync();
+
+  /// <summary>Writes or deletes the program's value under the Windows Run key; other systems have none.</summary>
+  partial void OnAutoStartChanged(bool value)
+  {
+    if (!OperatingSystem.IsWindows()) { return; }
+    using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
+    if (value)
+    {
+      key.SetValue(AutoStartValueName, $"\"{Environment.ProcessPath}\"");
+    }
+    else
+    {
+      key.DeleteValue(AutoStartValueName, throwOnMissingValue: false);
+    }
+  }
+
+  [SupportedOSPlatform("windows")]
+  private static bool ReadAutoStart()
+  {
+    using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
+    return key?.GetValue(AutoStartValueName) is not null;
+  }
+
+  [ObservableProperty]
+  [NotifyPropertyChangedFor(nameof(HasSyncedBrowserItems), nameof(SyncedBrowserEmptyVisible))]
+  private List<SyncEntryViewModel> syncedBrowserItems = new();
   [ObservableProperty] private bool hasCloudItems;
   [ObservableProperty] private bool cloudEmptyVisible = true;
 
@@ -117,14 +208,17 @@ public partial class MainWindowViewModel : ObservableObject
       var meta = await auth.MeAsync();
 
       // If the local known_fingerprint is missing, remote snapshot will all be `added`
-      // and re-download every file — trigger init to sync state instead.
+      // and re-download every file — trigger init to sync state instead. Init has the same
+      // re-entrancy guard, so the flag is lowered for it and raised again after.
       if (!InitialSyncDone && string.IsNullOrEmpty(CoreDatabase.ReadState("known_fingerprint")))
       {
+        IsBusy = false;
         await RunInitAsync();
+        IsBusy = true;
       }
 
       var report = await new SyncEngine().PullAsync();
-      UsedBytes = meta.UsedBytes.ToString();
+      StorageUsageLabel = $"{FormatBytes(meta.UsedBytes)} utilisés";
       StoredSizeLabel = $"Stockage : {FormatBytes(meta.UsedBytes)}";
       // Shows only the local hour and minute of the check.
       var when = DateTimeOffset.UtcNow.ToLocalTime().ToString("HH:mm");
@@ -162,8 +256,8 @@ public partial class MainWindowViewModel : ObservableObject
       long page = 0;
       // long.MaxValue means the total is not known yet. The first page sets it.
       var total = long.MaxValue;
-      var entries = new List<SyncEntryViewModel>();
-      var folderEntries = new List<SyncEntryViewModel>();
+      var entries = new List<LibraryEntry>();
+      var folderEntries = new List<LibraryEntry>();
       // With a total of 250 this fetches pages 0, 1 and 2 and stops when page * 100 reaches 300.
       while (page * pageSize < total || total == long.MaxValue)
       {
@@ -230,7 +324,8 @@ public partial class MainWindowViewModel : ObservableObject
   {
     try
     {
-      // Loading activity performs a full pull and lists that pull's actions.
+      // Loading activity performs a pull; its actions are the journal's latest entries, so the list
+      // shows what the sync before it did.
       var report = await new SyncEngine().PullAsync();
       var titleByType = new Dictionary<string, string>
       {
@@ -283,6 +378,40 @@ public partial class MainWindowViewModel : ObservableObject
     }
   }
 
+  /// <summary>
+  /// Signed in, signs out. Signed out, asks for the credentials and signs in with them, asking
+  /// again while the account wants its MFA code.
+  /// </summary>
+  private async Task SessionActionAsync()
+  {
+    if (LoggedIn)
+    {
+      await LogoutAsync();
+      return;
+    }
+
+    var input = await _promptLogin();
+    while (input is not null)
+    {
+      var config = CoreConfig.Load();
+      CoreConfig.Save(config with { Api = config.Api with { Tenant = input.Tenant } });
+      Tenant = input.Tenant;
+      UserEmail = input.Email;
+      LoginEmail = input.Email;
+      LoginPassword = input.Password;
+      LoginMfaCode = input.MfaCode;
+      MfaVisible = false;
+      await LoginAsync();
+      input = MfaVisible ? await _promptLogin() : null;
+    }
+
+    if (LoggedIn)
+    {
+      await InitializeCloudAsync();
+      RefreshSyncFolders();
+    }
+  }
+
   private async Task InitializeCloudAsync()
   {
     await LoadSyncSettingsAsync();
@@ -293,8 +422,21 @@ public partial class MainWindowViewModel : ObservableObject
   {
     try
     {
+      CoreDatabase.ReadState("known_fingerprint");
+      (DatabaseStatusBrush, DatabaseStatusText) = (DesignTokens.Success, "Ouverte");
+    }
+    catch
+    {
+      (DatabaseStatusBrush, DatabaseStatusText) = (DesignTokens.Danger, "Indisponible");
+    }
+
+    try
+    {
       var auth = new AuthClient();
       var meta = await auth.MeAsync();
+      // A stored token that still works means the session is open.
+      LoggedIn = true;
+      (ApiStatusBrush, ApiStatusText) = (DesignTokens.Success, "En ligne");
       ApiHost = meta.ApiBaseUrl is not null ? CoreConfig.Load().Api.Host : null;
 
       var config = CoreConfig.Load();
@@ -312,9 +454,12 @@ public partial class MainWindowViewModel : ObservableObject
         UserEmail = "";
       }
     }
-    catch
+    catch (Exception ex)
     {
-      // Keep profile offline / unauthenticated as editable.
+      // Keep profile offline / unauthenticated as editable. An HTTP status means the API answered.
+      (ApiStatusBrush, ApiStatusText) = ex is HttpRequestException { StatusCode: not null }
+        ? (DesignTokens.Success, "En ligne")
+        : (DesignTokens.Danger, "Injoignable");
     }
   }
 
@@ -634,6 +779,12 @@ public partial class MainWindowViewModel : ObservableObject
     Headline = "Export enregistré.";
   }
 
+  private void OpenCoreFolder()
+  {
+    System.Diagnostics.Process.Start(
+        new System.Diagnostics.ProcessStartInfo("explorer.exe") { Arguments = "\"" + CoreRootDir + "\"", UseShellExecute = true });
+  }
+
   private void OpenLogs()
   {
     var dir = CoreConfig.RootDir;
@@ -733,10 +884,12 @@ public partial class MainWindowViewModel : ObservableObject
     {
       CloudStoredBytes = CloudStorageService.TotalStoredBytes();
       StoredSizeLabel = $"Stockage : {FormatBytes(CloudStoredBytes)}";
+      (StorageStatusBrush, StorageStatusText) = (DesignTokens.Success, "Disponible");
     }
     catch
     {
       CloudStoredBytes = 0;
+      (StorageStatusBrush, StorageStatusText) = (DesignTokens.Danger, "Indisponible");
     }
   }
 
@@ -950,4 +1103,30 @@ public partial class MainWindowViewModel : ObservableObject
 
     return $"{value:0.#} {units[unitIndex]}";
   }
+
+  /// <summary>Repeats the check while the window is open; <see cref="Dispose"/> stops it.</summary>
+  public void StartReceipts()
+  {
+    _receipts?.Cancel();
+    _receipts = new CancellationTokenSource();
+    _ = RepeatChecksAsync(_receipts.Token);
+  }
+
+  private async Task RepeatChecksAsync(CancellationToken token)
+  {
+    using var timer = new PeriodicTimer(ReceiptInterval);
+    try
+    {
+      while (await timer.WaitForNextTickAsync(token))
+      {
+        if (LoggedIn) { await RunSyncAsync(); }
+      }
+    }
+    catch (OperationCanceledException)
+    {
+      // The window closed.
+    }
+  }
+
+  public void Dispose() => _receipts?.Cancel();
 }

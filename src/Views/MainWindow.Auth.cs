@@ -93,7 +93,7 @@ public partial class MainWindow
             {
                 FontWeight = FontWeight.SemiBold
             };
-            nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Path"));
             details.Children.Add(nameText);
 
             var pathText = new TextBlock
@@ -101,14 +101,14 @@ public partial class MainWindow
                 TextWrapping = TextWrapping.Wrap
             };
             details.Children.Add(pathText);
-            pathText.Bind(TextBlock.TextProperty, new Binding("LocalPath"));
+            pathText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
             UseMutedForeground(pathText);
 
-            var openButton = CreateSecondaryButton(1, "DataContext.OpenFolderCommand");
+            var openButton = CreateSecondaryButton(1, "DataContext.OpenSyncFolderCommand");
             openButton.Content = "Ouvrir";
             grid.Children.Add(openButton);
 
-            var removeButton = CreateSecondaryButton(2, "DataContext.RemoveFolderCommand");
+            var removeButton = CreateSecondaryButton(2, "DataContext.RemoveSyncFolderCommand");
             removeButton.Content = "Retirer";
             grid.Children.Add(removeButton);
 

@@ -9,16 +9,38 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Core.Desktop.ViewModels;
 using Core.Desktop.Models;
+using Avalonia;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace Core.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    private const string MutedBrushKey = "CoreTextMutedBrush";
+
+    /// <summary>
+    /// Typed on object, so it matches any item; the builder ignores the item and relies on the
+    /// bindings resolving against the DataContext set on the returned control.
+    /// </summary>
+    public static readonly FuncDataTemplate<object> EntryTemplate = new((_, _) => BuildEntryItem());
+
+    internal static readonly FuncDataTemplate<object> LineTemplate = new((_, _) => BuildLineItem());
+
+    public static readonly FuncDataTemplate<object> CloudItemTemplate = new((_, _) => (Control)XamlClosure_3.Build_3(null!));
+
+    public static readonly FuncDataTemplate<object> SyncFolderTemplate = new((_, _) => (Control)XamlClosure_3.Build_4(null!));
+
     public MainWindow()
     {
+        // Loads the compiled XAML; must run before any named control is used.
         InitializeComponent();
         DataContext = new MainWindowViewModel(PickFolderAsync, PromptLoginAsync, PickSaveFileAsync);
         Icon = LoadWindowIcon();
+        Opened += OnOpened;
+        Closed += OnClosed;
     }
 
     private async Task<string?> PickFolderAsync()
@@ -40,7 +62,7 @@ public partial class MainWindow : Window
         var vm = DataContext as MainWindowViewModel;
         // If DataContext is not the view model, the dialog opens with no workspace or e-mail
         // pre-filled.
-        return LoginWindow.ShowDialogAsync(this, vm?.TenantSlug, vm?.LastLoginEmail);
+        return LoginWindow.ShowDialogAsync(this, vm?.Tenant, vm?.UserEmail);
     }
 
     private async Task<string?> PickSaveFileAsync(FileDescriptor file)
@@ -68,5 +90,76 @@ public partial class MainWindow : Window
         var uri = candidates.FirstOrDefault(candidate => AssetLoader.Exists(candidate)) ?? candidates[^1];
         using var stream = AssetLoader.Open(uri);
         return new WindowIcon(new Bitmap(stream));
+    }
+
+    private void OnOpened(object? sender, EventArgs e)
+    {
+        // Only a MainWindowViewModel context starts receipts; with any other context, OnClosed
+        // disposes nothing either.
+        if (DataContext is MainWindowViewModel viewModel)
+        {
+            viewModel.StartReceipts();
+        }
+    }
+
+    private void OnClosed(object? sender, EventArgs e)
+    {
+        if (DataContext is MainWindowViewModel viewModel)
+        {
+            viewModel.Dispose();
+        }
+    }
+
+    private static Control BuildEntryItem()
+    {
+        var panel = new StackPanel
+        {
+            Spacing = 2,
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        panel.Children.Add(title);
+
+        var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        panel.Children.Add(message);
+
+        panel.Children.Add(CreateMutedText("Detail"));
+        panel.Children.Add(CreateMutedText("Time"));
+
+        return panel;
+    }
+
+    private static Control BuildLineItem()
+    {
+        var panel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 10,
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+
+        var label = CreateMutedText("Time");
+        // A fixed width keeps the message column aligned across rows whatever the label length.
+        label.Width = 48;
+        panel.Children.Add(label);
+
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        text.Bind(TextBlock.TextProperty, new Binding("Message"));
+        panel.Children.Add(text);
+
+        return panel;
+    }
+
+    private static TextBlock CreateMutedText(string path)
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        // Bound as an observable so the brush is looked up once the text sits in a tree holding
+        // the key, and follows later resource or theme changes.
+        text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable(MutedBrushKey));
+        return text;
     }
 }
