@@ -1,5 +1,4 @@
 using Avalonia.Headless.XUnit;
-using Core.Storage.Config;
 
 namespace Core.Desktop.Tests;
 
