@@ -46,6 +46,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
   {
     RunCommand = new AsyncRelayCommand(RunInitAsync);
     SessionActionCommand = new AsyncRelayCommand(SessionActionAsync);
+    LoginCommand = new AsyncRelayCommand(LoginAsync);
+    LogoutCommand = new AsyncRelayCommand(LogoutAsync);
     OpenSyncFolderCommand = new AsyncRelayCommand<SyncFolderViewModel>(OpenSyncFolderAsync);
     OpenSyncedEntryCommand = new AsyncRelayCommand<SyncEntryViewModel>(OpenSyncedEntryAsync);
     ExportSyncFoldersCommand = new AsyncRelayCommand(ExportSyncFolders);
@@ -415,7 +417,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
   private async Task InitializeCloudAsync()
   {
     await LoadSyncSettingsAsync();
-    await CloudStorageService.EnsureCoreFoldersAsync();
+    try
+    {
+      await CloudStorageService.EnsureCoreFoldersAsync();
+    }
+    catch (Exception ex)
+    {
+      Headline = $"Échec : {ex.Message}";
+    }
   }
 
   private async Task LoadSyncSettingsAsync()

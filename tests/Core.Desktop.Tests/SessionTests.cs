@@ -30,6 +30,19 @@ public class SessionTests : IClassFixture<StubApi>
         using var request = new HttpRequestMessage(HttpMethod.Get, _api.Url + "/me");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(request)).StatusCode);
+
+        await viewModel.LoginCommand.ExecuteAsync(null);
+        Assert.True(viewModel.LoggedIn);
+        await viewModel.LogoutCommand.ExecuteAsync(null);
+        Assert.False(viewModel.LoggedIn);
+    }
+
+    [AvaloniaFact]
+    public async Task Sign_in_reports_a_sync_folder_the_cloud_refuses()
+    {
+        TestEnv.NewHome(_api.Url, "/");
+        var viewModel = await TestEnv.SignedIn();
+        Assert.StartsWith("Échec : ", viewModel.Headline);
     }
 
     [AvaloniaFact]
