@@ -1,6 +1,6 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Media;
 
@@ -8,7 +8,11 @@ namespace Core.Desktop.Views;
 
 public partial class MainWindow
 {
-    private partial class XamlClosure_3
+    public static readonly FuncDataTemplate<object> CloudItemTemplate = new((_, _) => RowTemplates.BuildCloudItemRow());
+
+    public static readonly FuncDataTemplate<object> SyncFolderTemplate = new((_, _) => RowTemplates.BuildSyncFolderRow());
+
+    private static class RowTemplates
     {
         private const string MutedBrushKey = "CoreTextMutedBrush";
 
@@ -17,7 +21,7 @@ public partial class MainWindow
         /// details column is star-sized, so the name wraps while the other columns keep their
         /// natural width.
         /// </summary>
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static Control BuildCloudItemRow()
         {
             var grid = new Grid
             {
@@ -74,7 +78,7 @@ public partial class MainWindow
         /// Builds a watched folder row. The star-sized details column takes the free width, and the
         /// open and remove buttons sit in the two Auto columns.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildSyncFolderRow()
         {
             var grid = new Grid
             {
