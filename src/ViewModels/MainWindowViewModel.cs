@@ -145,7 +145,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
   {
     HasCloudItems = value.Count > 0;
     CloudEmptyVisible = !HasCloudItems;
-    ((AsyncRelayCommand)CloudUpCommand).NotifyCanExecuteChanged();
+    CloudUpCommand.NotifyCanExecuteChanged();
   }
 
   /// <summary>
@@ -206,8 +206,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
       IsBusy = true;
       Headline = "Vérification…";
       Progress = 10;
-      var auth = new AuthClient();
-      var meta = await auth.MeAsync();
+      var meta = await new AuthClient().MeAsync();
 
       // If the local known_fingerprint is missing, remote snapshot will all be `added`
       // and re-download every file — trigger init to sync state instead. Init has the same
@@ -282,8 +281,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
       }
 
       // Folders are listed after all files.
-      var mergedEntries = entries.Concat(folderEntries).ToList();
-      var rows = mergedEntries.Select(entry =>
+      SyncedBrowserItems = entries.Concat(folderEntries).Select(entry =>
       {
         var isFolder = string.Equals(entry.Kind, "folder", StringComparison.OrdinalIgnoreCase);
         // An entry with a blank name is shown by its external path.
@@ -291,7 +289,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         return new SyncEntryViewModel(entry.ExternalPath, entryName,
           isFolder ? "-" : FormatBytes(entry.Size), entry.CreatedAt, isFolder);
       }).ToList();
-      SyncedBrowserItems = rows;
     }
     catch
     {
@@ -341,7 +338,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
       };
       // Download and delete rows carry the file path. Other types show the change counts. An
       // unknown type uses its raw string as the title.
-      var items = report.Actions.Select(action => new ActivityEntryViewModel(
+      Activities = report.Actions.Select(action => new ActivityEntryViewModel(
         action.Type is "pull_download" or "pull_delete" ? action.Path : null,
         titleByType.GetValueOrDefault(action.Type, action.Type),
         action.Type is "pull_download" or "pull_delete"
@@ -349,7 +346,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
           : $"Course détectée : {action.Added} ajouté(s), {action.Updated} mis à jour, {action.Deleted} supprimé(s), {action.Unchanged} inchangé(s)",
         action.Type is "pull_download" or "pull_delete" ? action.Path : "",
         DateTimeOffset.UtcNow.ToLocalTime().ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture))).ToList();
-      Activities = items;
     }
     catch (Exception ex)
     {
@@ -364,8 +360,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     if (IsBusy) { return; }
     IsBusy = true;
     LoginResultMessage = "Connexion en cours…";
-    var auth = new AuthClient();
-    var result = await auth.LoginAsync(LoginEmail, LoginPassword, LoginMfaCode);
+    var result = await new AuthClient().LoginAsync(LoginEmail, LoginPassword, LoginMfaCode);
     IsBusy = false;
 
     // MfaRequired reveals the code field for the next attempt. Any unlisted result is reported as
@@ -441,8 +436,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     try
     {
-      var auth = new AuthClient();
-      var meta = await auth.MeAsync();
+      var meta = await new AuthClient().MeAsync();
       // A stored token that still works means the session is open.
       LoggedIn = true;
       (ApiStatusBrush, ApiStatusText) = (DesignTokens.Success, "En ligne");
@@ -665,8 +659,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     if (claim.Kind == ClaimKind.File)
     {
-      var objectId = claim.ObjectID;
-      if (string.IsNullOrWhiteSpace(objectId))
+      if (string.IsNullOrWhiteSpace(claim.ObjectID))
       {
         return null;
       }
@@ -741,9 +734,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     try
     {
-      var folderRef = new CloudFolderRef { ID = id, Type = ContainerType.Folder };
-      var folder = CloudStorageService.ContainersForUser(folderRef.ID);
-      return folder;
+      return CloudStorageService.ContainersForUser(id);
     }
     catch
     {
@@ -796,9 +787,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
   private void OpenLogs()
   {
-    var dir = CoreConfig.RootDir;
     System.Diagnostics.Process.Start(
-        new System.Diagnostics.ProcessStartInfo("explorer.exe") { Arguments = "\"" + dir + "\"", UseShellExecute = true });
+        new System.Diagnostics.ProcessStartInfo("explorer.exe") { Arguments = "\"" + CoreConfig.RootDir + "\"", UseShellExecute = true });
   }
 
   private async Task AddSyncFolder()
@@ -809,7 +799,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     {
       Title = "Choisir le dossier à synchroniser",
       SuggestedStartLocation = await storage.TryGetFolderFromPathAsync(
-          System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile)),
+          Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)),
       AllowMultiple = false
     });
     // A cancelled picker returns an empty list, and TryGetLocalPath gives null for folders with no

@@ -1,16 +1,5 @@
 namespace Core.Storage.Cloud;
 
-public enum ContainerType
-{
-    Folder
-}
-
-public sealed class CloudFolderRef
-{
-    public string ID { get; init; } = "";
-    public ContainerType Type { get; init; }
-}
-
 /// <summary>A folder of the Core cloud as the API returns it, with its direct children.</summary>
 public sealed class CloudFolder
 {
