@@ -20,7 +20,7 @@ namespace Core.Desktop.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-  private static readonly TimeSpan ReceiptInterval = TimeSpan.FromMinutes(1);
+  private static readonly TimeSpan PeriodicSyncInterval = TimeSpan.FromMinutes(1);
   /// <summary>
   /// Keyed by cloud folder ID, compared case-insensitively.
   /// </summary>
@@ -29,7 +29,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
   private const string AutoStartValueName = "Core";
 
   private readonly Func<Task<LoginInput?>> _promptLogin = () => Task.FromResult<LoginInput?>(null);
-  private CancellationTokenSource? _receipts;
+  private CancellationTokenSource? _periodicSync;
 
   /// <summary>
   /// The window hands on its pickers and the sign-in dialog. The view model opens its folder and
@@ -1104,16 +1104,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
   }
 
   /// <summary>Repeats the check while the window is open; <see cref="Dispose"/> stops it.</summary>
-  public void StartReceipts()
+  public void StartPeriodicSync()
   {
-    _receipts?.Cancel();
-    _receipts = new CancellationTokenSource();
-    _ = RepeatChecksAsync(_receipts.Token);
+    _periodicSync?.Cancel();
+    _periodicSync = new CancellationTokenSource();
+    _ = RepeatChecksAsync(_periodicSync.Token);
   }
 
   private async Task RepeatChecksAsync(CancellationToken token)
   {
-    using var timer = new PeriodicTimer(ReceiptInterval);
+    using var timer = new PeriodicTimer(PeriodicSyncInterval);
     try
     {
       while (await timer.WaitForNextTickAsync(token))
@@ -1127,5 +1127,5 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     }
   }
 
-  public void Dispose() => _receipts?.Cancel();
+  public void Dispose() => _periodicSync?.Cancel();
 }

@@ -75,11 +75,11 @@ public partial class MainWindow : Window
 
     private void OnOpened(object? sender, EventArgs e)
     {
-        // Only a MainWindowViewModel context starts receipts; with any other context, OnClosed
-        // disposes nothing either.
+        // Only a MainWindowViewModel context starts the periodic sync; with any other context,
+        // OnClosed disposes nothing either.
         if (DataContext is MainWindowViewModel viewModel)
         {
-            viewModel.StartReceipts();
+            viewModel.StartPeriodicSync();
         }
     }
 
